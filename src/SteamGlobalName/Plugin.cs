@@ -123,7 +123,7 @@ namespace SteamGlobalName
                 // after its delay.
                 QueueApplySteamName(mainMenu);
             });
-            Log.LogInfo(ModInfo.NAME + " 1.0.1 loaded");
+            Log.LogInfo(ModInfo.NAME + " " + ModInfo.VERSION + " loaded");
         }
 
         // --- EasySettings ---
@@ -132,7 +132,7 @@ namespace SteamGlobalName
             if (!isActive) return;
             // GetOrAddCustomTab creates a settings page with the given ID if it
             // does not already exist, then returns it for us to populate.
-            SettingsTab tab = Settings.GetOrAddCustomTab("SteamGlobalName");
+            SettingsTab tab = Settings.GetOrAddCustomTab(ModInfo.NAME);
             tab.AddHeader("Global Name");
             tab.AddToggle(UseSteamName);
         }
