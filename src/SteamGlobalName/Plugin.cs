@@ -118,10 +118,10 @@ namespace SteamGlobalName
                 // EasySettings performs its menu-state rebuild after its own
                 // OnApplySettings handlers return. Queue our write after that
                 // rebuild instead of patching EasySettings' private methods.
-                var mainMenu = FindObjectOfType<CharacterSelectManager>();
+                var characterSelect = FindObjectOfType<CharacterSelectManager>();
                 // May pass null when character select is not loaded; the coroutine searches again
                 // after its delay.
-                QueueApplySteamName(mainMenu);
+                QueueApplySteamName(characterSelect);
             });
             Log.LogInfo(ModInfo.NAME + " " + ModInfo.VERSION + " loaded");
         }
