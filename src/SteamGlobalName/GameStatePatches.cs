@@ -1,6 +1,4 @@
 using HarmonyLib;
-using BepInEx.Logging;
-using BepInEx.Configuration;
 using UnityEngine;
 
 namespace SteamGlobalName

@@ -67,7 +67,7 @@ namespace SteamGlobalName
         private void Awake()
         {
             Instance = this;
-            Log = base.Logger;
+            Log = Logger;
 
             // Checked before any config entry or patch exists, so on or after the cutoff nothing
             // is bound or patched and DisableForDeprecation only logs and turns the component off.
@@ -328,8 +328,7 @@ namespace SteamGlobalName
 
         internal void RefreshLabels()
         {
-            var players = FindObjectsOfType<Player>();
-            foreach (var p in players)
+            foreach (var p in FindObjectsOfType<Player>())
             {
                 if (p == null) continue;
                 UpdateLabel(p);
@@ -356,8 +355,7 @@ namespace SteamGlobalName
             // Players whose Steam ID is empty or not numeric keep their own name.
             if (!ulong.TryParse(p._steamID, out ulong steamId)) return;
 
-            bool isLocal = p.isLocalPlayer;
-            string steamName = isLocal ? LocalSteamName() : SteamNameFor(steamId);
+            string steamName = p.isLocalPlayer ? LocalSteamName() : SteamNameFor(steamId);
             if (string.IsNullOrWhiteSpace(steamName)) return;
 
             // Remember the original so it can be restored if the toggle is off.
