@@ -1,5 +1,5 @@
-// Gap in Lib.Harmony: the plug-in calls UnpatchSelf, which Lib.Harmony lacks; UnpatchAll with the
-// instance's own ID does that work.
+// The plug-in calls UnpatchSelf, which Lib.Harmony lacks; UnpatchAll with the instance's own ID
+// does that work.
 namespace HarmonyLib
 {
     public static class HarmonyExtensions

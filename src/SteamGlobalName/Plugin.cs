@@ -393,7 +393,7 @@ namespace SteamGlobalName
             // returned and the next refresh, about a second later, tries again.
             if (string.IsNullOrWhiteSpace(name) || name == "[unknown]")
             {
-                // Steam will fill this in shortly; ask once and check next frame.
+                // Steam will fill this in shortly; ask once and check again at the next refresh.
                 if (requested.Add(id))
                     SteamFriends.RequestUserInformation(cid, true);
                 return null;
